@@ -115,8 +115,6 @@ namespace WakeService.Common
 
         public static string EncodeToBase64(string toEncode)
         {
-            // Encodes as UTF-16 but decodes with the default code page, so these two methods do
-            // not round-trip each other.
             byte[] encode = Encoding.Unicode.GetBytes(toEncode);
             return Convert.ToBase64String(encode);
         }
@@ -124,7 +122,7 @@ namespace WakeService.Common
         public static string DecodeFromBase64(string encoded)
         {
             byte[] decode = Convert.FromBase64String(encoded);
-            return Encoding.Default.GetString(decode);
+            return Encoding.Unicode.GetString(decode);
         }
 
         public static Guid GenerateSessionId()
