@@ -654,6 +654,13 @@ namespace WakeService.KeepAlive.Client
 
         public void Subscribe()
         {
+            if (listener == null)
+            {
+                listener = new HttpListener();
+                listener.Prefixes.Add(ConfigurationManager.AppSettings["NotificationUrl"]);
+                listener.Start();
+                listener.BeginGetContext(new AsyncCallback(ProcessNotification), null);
+            }
             Console.WriteLine("Enter session id:");
             string s_sessionId = Console.ReadLine();
             Guid sessionId;

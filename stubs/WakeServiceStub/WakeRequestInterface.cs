@@ -1,8 +1,11 @@
 // Stand-in for the WakeService server, for running the client here: its wake-request interface.
 using System;
 using System.Collections.Generic;
+using System.Configuration;
 using System.Linq;
 using System.Net;
+using System.Net.Http;
+using System.Web;
 
 using WakeService.Common;
 using WakeService.Common.Exceptions;
@@ -23,6 +26,7 @@ namespace WakeService.Stub
         private static readonly Dictionary<string, Dictionary<Guid, Session>> updates = new Dictionary<string, Dictionary<Guid, Session>>();
         // The copies each read token returned.
         private static readonly Dictionary<string, List<Session>> readTokens = new Dictionary<string, List<Session>>();
+        private static readonly HttpClient notifier = new HttpClient();
         #endregion
 
         public static void Handle(HttpListenerContext context)
@@ -122,7 +126,8 @@ namespace WakeService.Stub
         }
 
         /// <summary>
-        /// Called under SessionLock whenever the session's status changes.
+        /// Called under SessionLock whenever the session's status changes: an update for each
+        /// subscriber, who is also notified with its subscription data.
         /// </summary>
         public static void RecordUpdate(Session session)
         {
@@ -133,7 +138,14 @@ namespace WakeService.Stub
                     updates[subscriber] = new Dictionary<Guid, Session>();
                 }
                 updates[subscriber][session.SessionId] = new Session(session);
+                Notify(session.SessionId, subscriptions.GetValueOrDefault(Tuple.Create(session.SessionId, subscriber)));
             }
+        }
+
+        private static void Notify(Guid sessionId, string data)
+        {
+            string url = ConfigurationManager.AppSettings["NotificationUrl"] + Constants.Configuration.NOTIFY_URL_SEPERATOR + "sessionid=" + sessionId + "&data=" + HttpUtility.UrlEncode(data);
+            notifier.GetAsync(url).ContinueWith(task => WakeServiceStub.Log(task.IsFaulted ? "Notification failed: " + task.Exception.InnerException.Message : Constants.DiagnosticLogEvents.NOTIFICATION_SENT, sessionId));
         }
 
         private static void ReadUpdates(HttpListenerContext context, string apiKeyId)

@@ -116,6 +116,19 @@ namespace WakeService.Tests
         }
 
         [Fact]
+        public void SubscriberIsNotifiedOfChange()
+        {
+            using (RunningProgram client = RunningProgram.Client())
+            {
+                string id = client.Register();
+                client.Send("a", id, "my state", "k").WaitFor("New notification received:");
+                client.WaitFor("Request uri:/?sessionid=" + id + "&data=my+state");
+                RunningProgram.Client(id).Exit();
+                client.WaitFor("Connection terminated").Send("u", "q").Exit();
+            }
+        }
+
+        [Fact]
         public void LoadTestOfRegistrations()
         {
             string dir = Directory.CreateTempSubdirectory().FullName;
