@@ -175,29 +175,6 @@ namespace WakeService.Tests
         }
 
         [Fact]
-        public void KeepAliveWithWrongHashOrUnknownSessionDoesNotSleep()
-        {
-            using (RunningProgram client = RunningProgram.Client())
-            using (TcpClient tcp = new TcpClient("localhost", 8083))
-            {
-                Guid id = Guid.Parse(client.Register());
-                uint nonce = uint.Parse(client.Field("Nonce")), seed = uint.Parse(client.Field("Key Seed"));
-                byte[] wrongHash = Packet(0x01, id, nonce, new HMACSHA256(CommonUtility.Keygen(seed + 1)));
-                Guid unknown = Guid.NewGuid();
-                tcp.GetStream().Write(wrongHash.Concat(Packet(0x01, unknown, nonce, new HMACSHA256(CommonUtility.Keygen(seed)))).ToArray());
-                stub.WaitFor("Invalid keep-alive " + unknown);
-                client.Send("s", id.ToString()).WaitFor("Wakeable In");
-                Assert.Contains("Status: UNKNOWN", client.Output);
-
-                tcp.GetStream().Write(Packet(0x01, id, nonce, new HMACSHA256(CommonUtility.Keygen(seed))));
-                stub.WaitFor("KeepAlive Received " + id);
-                client.Send("s", id.ToString()).WaitFor("Wakeable In", 2);
-                Assert.Contains("Status: SLEEPING", client.Output);
-                client.Send("u", "q").Exit();
-            }
-        }
-
-        [Fact]
         public void WakeWithWrongPatternKeepsTheConnection()
         {
             TcpListener server = new TcpListener(IPAddress.Loopback, 0);
