@@ -5,6 +5,7 @@ using System.Net;
 using System.Runtime.Serialization;
 using System.Security.Cryptography;
 using System.Web;
+using System.Xml;
 using WakeService.Common;
 using WakeService.Common.Exceptions;
 using WakeService.Model;
@@ -46,6 +47,24 @@ namespace WakeService.Tests
         }
 
         [Fact]
+        public void CapabilitiesReadBackWhatWriteXmlWrote()
+        {
+            foreach (CapabilitiesDictionary capabilities in new[] { new CapabilitiesDictionary { { "codec", new Values() }, { "os", new Values { "x" } } }, new CapabilitiesDictionary() })
+            {
+                StringWriter text = new StringWriter();
+                using (XmlWriter writer = XmlWriter.Create(text))
+                {
+                    writer.WriteStartElement(Constants.SerializationConstants.CAPABILITIES_NODE);
+                    capabilities.WriteXml(writer);
+                    writer.WriteEndElement();
+                }
+                CapabilitiesDictionary back = new CapabilitiesDictionary();
+                back.ReadXml(XmlReader.Create(new StringReader(text.ToString())));
+                Assert.Equal(capabilities, back);
+            }
+        }
+
+        [Fact]
         public void SignatureHoldsOnlyForTheSignedUrlAndKey()
         {
             byte[] key = CommonUtility.GenerateRandomNumber(32);
@@ -55,6 +74,7 @@ namespace WakeService.Tests
             Assert.False(CommonUtility.IsValidSignature(new Uri("http://localhost/sessions/1?apikeyid=j&signature=x"), key, signature));
             Assert.False(CommonUtility.IsValidSignature(new Uri(url + "&signature=x"), CommonUtility.GenerateRandomNumber(32), signature));
             Assert.False(CommonUtility.IsValidSignature(new Uri(url), key, signature));
+            Assert.False(CommonUtility.IsValidSignature(new Uri(url + "&signature=x&apikeyid=j"), key, signature));
         }
 
         [Fact]
@@ -75,6 +95,10 @@ namespace WakeService.Tests
         public void DatesAndBase64()
         {
             Assert.Equal("2020-01-02T03:04:05.006Z", CommonUtility.ISO8601UniversalDate(new DateTime(2020, 1, 2, 3, 4, 5, 6, DateTimeKind.Utc)));
+            Environment.SetEnvironmentVariable("TZ", "Asia/Tokyo");
+            TimeZoneInfo.ClearCachedData();
+            try { Assert.Equal("2020-01-01T18:04:05.006Z", CommonUtility.ISO8601UniversalDate(new DateTime(2020, 1, 2, 3, 4, 5, 6))); }
+            finally { Environment.SetEnvironmentVariable("TZ", null); TimeZoneInfo.ClearCachedData(); }
             Assert.Equal(1000, CommonUtility.Timestamp(CommonUtility.GetDateTimeMinUniversal().AddSeconds(1)));
             Assert.Equal("héllo", CommonUtility.DecodeFromBase64(CommonUtility.EncodeToBase64("héllo")));
         }

@@ -9,6 +9,7 @@ using System.Security.Cryptography;
 using System.Xml;
 using System.Runtime.Serialization;
 using System.Runtime.Serialization.Json;
+using System.Text.RegularExpressions;
 
 namespace WakeService.Common
 {
@@ -75,9 +76,8 @@ namespace WakeService.Common
                 {
                     jsonSerializer.WriteObject(stream, session);
                 }
-                // The JSON serializer writes UTF-8, but this decodes with the system default code
-                // page, so non-ASCII text may not come through unchanged.
-                output = Encoding.Default.GetString(stream.ToArray());
+                // The JSON serializer writes UTF-8.
+                output = Encoding.UTF8.GetString(stream.ToArray());
                 return output;
             }
             finally
@@ -202,13 +202,11 @@ namespace WakeService.Common
             // All datetimes that come from the database are stored as of kind 
             // unspecified.  At this layer, we need to specify that they are 
             // local so that they can be correctly converted to an ISO8601 
-            // universal time.
+            // universal time. Values already of kind UTC are kept as they are.
             DateTime local = new DateTime(dt.Year, dt.Month, dt.Day, dt.Hour, 
-                dt.Minute, dt.Second, dt.Millisecond, DateTimeKind.Local);
+                dt.Minute, dt.Second, dt.Millisecond, dt.Kind == DateTimeKind.Utc ? DateTimeKind.Utc : DateTimeKind.Local);
 
-            // The format puts a literal Z after the time, so the output is only correct UTC if the
-            // value is already UTC; the Local kind is not converted here.
-            return local.ToString(
+            return local.ToUniversalTime().ToString(
                 CommonUtility.ISO8601DateFormat, 
                 CultureInfo.InvariantCulture);   
         }
@@ -270,6 +268,10 @@ namespace WakeService.Common
             // IsValidSignature compares with plain Base64, so the caller must pass the signature
             // already URL-decoded.
             String uncheckedSignature = uri.PathAndQuery.Substring(0, signaturePosition).TrimEnd(new char[] {'?', '&'} );
+            // Parameters after the signature parameter are signed too, so none can be added there.
+            Match signatureParameter = Regex.Match(uri.PathAndQuery, "[?&]signature=[^&]*", RegexOptions.IgnoreCase);
+            if (signatureParameter.Success)
+                uncheckedSignature += uri.PathAndQuery.Substring(signatureParameter.Index + signatureParameter.Length);
             byte[] uncheckedBuffer = Encoding.UTF8.GetBytes(uncheckedSignature);
 
             byte[] compareSignature = null;

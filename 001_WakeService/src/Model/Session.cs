@@ -335,7 +335,11 @@ namespace WakeService.Model
         /// </summary>
         public void ReadXml(System.Xml.XmlReader reader)
         {
+            reader.MoveToContent();
+            bool isEmpty = reader.IsEmptyElement;
             reader.ReadStartElement(Constants.SerializationConstants.CAPABILITIES_NODE);
+            if (isEmpty)
+                return;
 
             while (reader.MoveToContent() == System.Xml.XmlNodeType.Element && reader.LocalName == Constants.SerializationConstants.ENTRY_NODE)
             {
@@ -392,7 +396,10 @@ namespace WakeService.Model
         /// </summary>
         public void ReadXml(System.Xml.XmlReader reader)
         {
+            bool isEmpty = reader.IsEmptyElement;
             reader.ReadStartElement(Constants.SerializationConstants.VALUES_NODE);
+            if (isEmpty)
+                return;
             while (reader.MoveToContent() == System.Xml.XmlNodeType.Element && reader.LocalName == Constants.SerializationConstants.VALUE_NODE)
             {
                 Add(reader.ReadElementString());

@@ -51,6 +51,17 @@ namespace WakeService.Common.Exceptions
 
         protected ServiceException(SerializationInfo info, StreamingContext context) : base(info, context)
         {
+            this.StatusCode = (HttpStatusCode)info.GetInt32("StatusCode");
+            this.SubStatusCode = info.GetInt32("SubStatusCode");
+            this.ReasonPhrase = info.GetString("ReasonPhrase");
+        }
+
+        public override void GetObjectData(SerializationInfo info, StreamingContext context)
+        {
+            base.GetObjectData(info, context);
+            info.AddValue("StatusCode", (int)this.StatusCode);
+            info.AddValue("SubStatusCode", this.SubStatusCode);
+            info.AddValue("ReasonPhrase", this.ReasonPhrase);
         }
 
         /// <summary>

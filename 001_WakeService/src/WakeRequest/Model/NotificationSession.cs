@@ -49,8 +49,8 @@ namespace WakeService.WakeRequest.Model
             // A null ExtendedStatus is stored as an empty string.
             this.ExtendedStatus = session.ExtendedStatus == null ?
                 String.Empty : session.ExtendedStatus;
-            // Database dates come in with unspecified kind; ISO8601UniversalDate formats them as
-            // local time with a Z suffix.
+            // Database dates come in with unspecified kind; ISO8601UniversalDate takes them as
+            // local time and converts them to UTC.
             this.LastStateChange =  CommonUtility.ISO8601UniversalDate(
                 session.LastStateChange);
             this.LastKAReceived = CommonUtility.ISO8601UniversalDate(
