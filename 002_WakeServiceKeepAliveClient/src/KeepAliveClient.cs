@@ -124,7 +124,10 @@ namespace WakeService.KeepAlive.Client
 
             DataContractSerializer serializer = new DataContractSerializer(typeof(RegistrationSession));
 
-            serializer.WriteObject(req.GetRequestStream(), rs);
+            using (Stream requestStream = req.GetRequestStream())
+            {
+                serializer.WriteObject(requestStream, rs);
+            }
 
             using (HttpWebResponse resp = req.GetResponse() as HttpWebResponse)
             {
@@ -253,7 +256,10 @@ namespace WakeService.KeepAlive.Client
 
             DataContractSerializer serializer = new DataContractSerializer(typeof(RegistrationSession));
 
-            serializer.WriteObject(req.GetRequestStream(), rs);
+            using (Stream requestStream = req.GetRequestStream())
+            {
+                serializer.WriteObject(requestStream, rs);
+            }
 
             using (HttpWebResponse resp = req.GetResponse() as HttpWebResponse)
             {
@@ -477,9 +483,7 @@ namespace WakeService.KeepAlive.Client
 
             // create and start a task to read from the stream, asynchronously
             Task readTask = Task.Factory.StartNew(this.ReadFromStream);
-            // The exception is passed as a format argument, but the format string has no
-            // placeholder, so only the fixed text is printed.
-            readTask.ContinueWith((ant) => { Console.WriteLine("Exception sending keep-alives", ant.Exception); }, TaskContinuationOptions.OnlyOnFaulted);
+            readTask.ContinueWith((ant) => { Console.WriteLine("Exception sending keep-alives: {0}", ant.Exception); }, TaskContinuationOptions.OnlyOnFaulted);
 
 
             // These using blocks dispose of the same objects the fields point to. They run on loop
@@ -608,7 +612,10 @@ namespace WakeService.KeepAlive.Client
 
             DataContractSerializer serializer = new DataContractSerializer(typeof(WakeupRequest));
 
-            serializer.WriteObject(req.GetRequestStream(), new WakeupRequest(message));
+            using (Stream requestStream = req.GetRequestStream())
+            {
+                serializer.WriteObject(requestStream, new WakeupRequest(message));
+            }
 
             using (HttpWebResponse resp = req.GetResponse() as HttpWebResponse)
             {
@@ -674,9 +681,7 @@ namespace WakeService.KeepAlive.Client
 
             string apiKeyId = ConfigurationManager.AppSettings["WRApiKeyId"];
 
-            // data is placed into the query without URL encoding. Reserved characters in it change
-            // the query that is sent and signed.
-            string queryUrl = string.Format(WR_SUBSCRIBE_URL_FORMAT, wakeServer, sessionId.ToString(), data, apiKeyId);
+            string queryUrl = string.Format(WR_SUBSCRIBE_URL_FORMAT, wakeServer, sessionId.ToString(), HttpUtility.UrlEncode(data), apiKeyId);
             string signature = CreateAuthSignature(queryUrl);
 
             queryUrl += string.Format(SIGNATURE_QUERY, signature);
@@ -717,7 +722,7 @@ namespace WakeService.KeepAlive.Client
 
             string apiKeyId = ConfigurationManager.AppSettings["WRApiKeyId"];
 
-            string queryUrl = string.Format(WR_SUBSCRIBE_URL_FORMAT, wakeServer, sessionId.ToString(), data, apiKeyId);
+            string queryUrl = string.Format(WR_SUBSCRIBE_URL_FORMAT, wakeServer, sessionId.ToString(), HttpUtility.UrlEncode(data), apiKeyId);
             string signature = CreateAuthSignature(queryUrl);
 
             queryUrl += string.Format(SIGNATURE_QUERY, signature);
