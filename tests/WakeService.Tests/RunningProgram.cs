@@ -18,7 +18,7 @@ namespace WakeService.Tests
     {
         private static readonly DirectoryInfo build = new DirectoryInfo(AppContext.BaseDirectory);
         private static readonly string root = Path.GetFullPath(Path.Combine(AppContext.BaseDirectory, "../../../../.."));
-        public static readonly string ClientDll = Dll("002_WakeServiceKeepAliveClient", "WakeServiceKeepAliveClient");
+        public static readonly string ClientDll = Dll("WakeServiceKeepAliveClient", "WakeServiceKeepAliveClient");
         public static readonly string StubDll = Dll("stubs/WakeServiceStub", "WakeServiceStub");
 
         private readonly Process process;
