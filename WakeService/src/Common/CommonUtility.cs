@@ -145,7 +145,7 @@ namespace WakeService.Common
 
         public static string GenerateAccessKey()
         {
-            byte[] key = GenerateRandomNumber(16); // An access key is 16 bytes
+            byte[] key = GenerateRandomNumber(Constants.Configuration.ACCESS_KEY_LENGTH); // An access key is 16 bytes
             return Convert.ToBase64String(key);
         }
 
@@ -164,20 +164,20 @@ namespace WakeService.Common
         public static byte[] GetWakePattern(uint nonce, Guid sessionId, uint sessionKeySeed)
         {
             // wake pattern input: 16 byte sessid + 4 byte nonce
-            byte[] wakePatternIn = new byte[20];
-            Buffer.BlockCopy(sessionId.ToByteArray(), 0, wakePatternIn, 0, 16);
+            byte[] wakePatternIn = new byte[Constants.KAPacket.WAKE_HASH_DATA_LENGTH];
+            Buffer.BlockCopy(sessionId.ToByteArray(), 0, wakePatternIn, 0, Constants.KAPacket.SESSION_ID_LENGTH);
             // Hashes nonce - 1, so the pattern for nonce N covers the previous nonce; a nonce of 0
             // wraps to uint.MaxValue.
             Buffer.BlockCopy(BitConverter.GetBytes(nonce - 1), 0, wakePatternIn, 
-                16, 4);
+                Constants.KAPacket.SESSION_ID_LENGTH, Constants.KAPacket.SEQNUM_LENGTH);
 
             using(HMACSHA256 hmac = new HMACSHA256(Keygen(sessionKeySeed)))
             {
-                hmac.ComputeHash(wakePatternIn, 0, 20);
+                hmac.ComputeHash(wakePatternIn, 0, Constants.KAPacket.WAKE_HASH_DATA_LENGTH);
                 // TakeWhile with index < 8 keeps bytes 0 through 7, so the pattern is always 8
                 // bytes long.
                 return hmac.Hash.TakeWhile((element, index) => index < 
-                8).ToArray();
+                Constants.KAPacket.HASH_LENGTH).ToArray();
             }
         }
 

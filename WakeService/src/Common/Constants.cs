@@ -131,7 +131,7 @@ namespace WakeService.Common
             /// </summary>
             public const int MAX_WAKE_MSG_LENGTH = 918;
 
-            public const uint DEFAULT_KA_SERVER_PORT = (uint)80;
+            public const uint DEFAULT_KA_SERVER_PORT = 80;
 
             /// <summary>
             /// App setting key read by KeepAliveServer.IsActive; when missing, unparsable or zero,

@@ -279,7 +279,7 @@ namespace WakeService.Model
 
         public override string ToString()
         {
-            // Always false inside an instance method; kept as is.
+            // Always false inside an instance method.
             if (this == null)
             {
                 return "";

@@ -67,7 +67,7 @@ namespace WakeService.Model
 
         public static WakeupMessage CreateFromString(string message)
         {
-            WakeupMessage session = new WakeupMessage();
+            WakeupMessage wakeupMessage = new WakeupMessage();
 
             // Any field that contains Environment.NewLine changes the part count, and parsing then
             // returns null.
@@ -77,17 +77,17 @@ namespace WakeService.Model
 
             // Guid.Parse and UInt32.Parse throw FormatException on bad fields; only a wrong field
             // count returns null.
-            session.SessionId = Guid.Parse(lines[0]);
-            session.Nonce = UInt32.Parse(lines[1], CultureInfo.InvariantCulture);
-            session.SessionKeySeed = UInt32.Parse(lines[2], CultureInfo.InvariantCulture);
-            session.ServerIpAddress = lines[3];
-            session.ExternalIpAddress = lines[4];
-            session.ExternalPort = UInt32.Parse(lines[5], CultureInfo.InvariantCulture);
-            session.WakeMessage = lines[6];
-            session.AppId = Guid.Parse(lines[7]);
-            session.ServiceAppId = lines[8];
+            wakeupMessage.SessionId = Guid.Parse(lines[0]);
+            wakeupMessage.Nonce = UInt32.Parse(lines[1], CultureInfo.InvariantCulture);
+            wakeupMessage.SessionKeySeed = UInt32.Parse(lines[2], CultureInfo.InvariantCulture);
+            wakeupMessage.ServerIpAddress = lines[3];
+            wakeupMessage.ExternalIpAddress = lines[4];
+            wakeupMessage.ExternalPort = UInt32.Parse(lines[5], CultureInfo.InvariantCulture);
+            wakeupMessage.WakeMessage = lines[6];
+            wakeupMessage.AppId = Guid.Parse(lines[7]);
+            wakeupMessage.ServiceAppId = lines[8];
 
-            return session;
+            return wakeupMessage;
         }
 
         public string WriteToString()

@@ -96,7 +96,7 @@ namespace WakeService.Register.Model
 
         public override string ToString()
         {
-            // Always false inside an instance method; kept as is.
+            // Always false inside an instance method.
             if (this == null)
             {
                 return "";
@@ -135,31 +135,30 @@ namespace WakeService.Register.Model
                 return null;
             }
 
-            RegistrationSession practiceSession = new RegistrationSession();
+            RegistrationSession regSession = new RegistrationSession();
 
-            practiceSession.SessionId = session.SessionId.ToString();
-            practiceSession.Nonce = session.Nonce;
-            practiceSession.NextSequenceNumber = session.NextSequenceNumber;
-            practiceSession.AccessKey = session.AccessKey;
-            practiceSession.Capabilities = session.Capabilities;
+            regSession.SessionId = session.SessionId.ToString();
+            regSession.Nonce = session.Nonce;
+            regSession.NextSequenceNumber = session.NextSequenceNumber;
+            regSession.AccessKey = session.AccessKey;
+            regSession.Capabilities = session.Capabilities;
             // DateTime.MinValue marks no expiry; otherwise e.g. expiry 90.4 seconds from now gives
             // "90400" milliseconds, and a past expiry gives a negative number.
-            practiceSession.Expires = session.Expires.Equals(DateTime.MinValue) ? string.Empty : session.Expires.Subtract(DateTime.UtcNow).TotalMilliseconds.ToString("F0");
-            practiceSession.ExtendedStatus = session.ExtendedStatus??string.Empty;
-            practiceSession.KAPeriod = (int)session.KAPeriod;
-            practiceSession.KeepAliveServerName = ConfigurationManager.AppSettings[Constants.Configuration.KA_SERVER_NAME];
-            practiceSession.SessionKeySeed = session.SessionKeySeed;
-            practiceSession.Status = (int)session.Status;
-            practiceSession.Version = session.VersionNumber;
-            practiceSession.WakeAfter = session.WakeAfter;
-            practiceSession.UnWakeableSleepPeriod = session.UnWakeableSleepPeriod;
-            // Always sends port 80, whatever DEFAULT_KA_SERVER_PORT holds.
-            practiceSession.ServerPort = (uint)80;
+            regSession.Expires = session.Expires.Equals(DateTime.MinValue) ? string.Empty : session.Expires.Subtract(DateTime.UtcNow).TotalMilliseconds.ToString("F0");
+            regSession.ExtendedStatus = session.ExtendedStatus??string.Empty;
+            regSession.KAPeriod = (int)session.KAPeriod;
+            regSession.KeepAliveServerName = ConfigurationManager.AppSettings[Constants.Configuration.KA_SERVER_NAME];
+            regSession.SessionKeySeed = session.SessionKeySeed;
+            regSession.Status = (int)session.Status;
+            regSession.Version = session.VersionNumber;
+            regSession.WakeAfter = session.WakeAfter;
+            regSession.UnWakeableSleepPeriod = session.UnWakeableSleepPeriod;
+            regSession.ServerPort = Constants.Configuration.DEFAULT_KA_SERVER_PORT;
             // The wake pattern is derived from the nonce, session id and key seed, so any change
             // to those three changes the pattern the client must match.
-            practiceSession.WakePattern = Convert.ToBase64String(CommonUtility.GetWakePattern(session.Nonce, session.SessionId, session.SessionKeySeed));
-            practiceSession.WakeRequestUri = ConfigurationManager.AppSettings[Constants.Configuration.WAKE_SERVICE_URI];
-            practiceSession.RegistrationServerName = ConfigurationManager.AppSettings[Constants.Configuration.REGISTRATION_SERVER_NAME];
+            regSession.WakePattern = Convert.ToBase64String(CommonUtility.GetWakePattern(session.Nonce, session.SessionId, session.SessionKeySeed));
+            regSession.WakeRequestUri = ConfigurationManager.AppSettings[Constants.Configuration.WAKE_SERVICE_URI];
+            regSession.RegistrationServerName = ConfigurationManager.AppSettings[Constants.Configuration.REGISTRATION_SERVER_NAME];
 
             // Remaining seconds truncate toward zero; e.g. sleep entered 100 s ago with a 300 s
             // unwakeable period gives 200.
@@ -167,13 +166,13 @@ namespace WakeService.Register.Model
             DateTime now = DateTime.UtcNow;
             if (session.Status.Equals(WakeService.Model.Status.SLEEPING) && wakeableAt > now)
             {
-                practiceSession.WakeableIn = (long)wakeableAt.Subtract(now).TotalSeconds;
+                regSession.WakeableIn = (long)wakeableAt.Subtract(now).TotalSeconds;
             }
             else
             {
-                practiceSession.WakeableIn = Constants.Configuration.DEFAULT_WAKEABLE_IN;
+                regSession.WakeableIn = Constants.Configuration.DEFAULT_WAKEABLE_IN;
             }
-            return practiceSession;
+            return regSession;
         }
 
         /// <summary>
