@@ -13,6 +13,7 @@ using System.Web;
 
 using WakeService.Model;
 using WakeService.Common;
+using WakeService.KeepAlive.Model;
 using WakeService.Register.Model;
 using WakeService.WakeRequest.Model;
 
@@ -66,7 +67,7 @@ namespace WakeService.KeepAlive.Client
             wakeServer = wrServer;
             serverPort = port;
             period = (uint)delay;
-            WakePacket = new byte[52];
+            WakePacket = new byte[Constants.KAPacket.PACKET_SIZE];
         }
 
         ~KeepAliveClient()
@@ -326,7 +327,7 @@ namespace WakeService.KeepAlive.Client
 
             // Only a fixed 52-byte buffer ending in the marker counts as a wake with no payload. A
             // grown buffer of the same length would go to the else branch instead.
-            if (EndOfPacket() && WakePacket.Length == 52) //check for end of message marker
+            if (EndOfPacket() && WakePacket.Length == Constants.KAPacket.PACKET_SIZE) //check for end of message marker
             {
                 Console.WriteLine("completed reading wake message");
                 Console.WriteLine(BitConverter.ToString(WakePacket));
@@ -336,7 +337,7 @@ namespace WakeService.KeepAlive.Client
                     Console.WriteLine("Invalid signature in wake packet");
                     // After a bad signature the buffer and count are reset and reading goes on, so
                     // the connection stays open for the next packet.
-                    WakePacket = new byte[52];
+                    WakePacket = new byte[Constants.KAPacket.PACKET_SIZE];
                     bytesRead = 0;
                     ReadFromStream();
                     return;
@@ -344,17 +345,17 @@ namespace WakeService.KeepAlive.Client
             }
             else
             {
-                if (WakePacket.Length == 52) //if this is the first part of the packet, only then we received until the data length field.
+                if (WakePacket.Length == Constants.KAPacket.PACKET_SIZE) //if this is the first part of the packet, only then we received until the data length field.
                 {
                     // The data length is a 16-bit value in host byte order (little-endian on x86)
                     // at bytes 48–49. With a length of 100 and a 2-byte marker, the new buffer is
                     // 50 + 100 + 2 = 152 bytes.
-                    byte[] dlen_bytes = WakePacket.Where((b, i) => i >= 48 && i < 50).ToArray();
+                    byte[] dlen_bytes = WakePacket.Where((b, i) => i >= Constants.KAPacket.CRLF_OFFSET && i < Constants.KAPacket.CRLF_OFFSET + Constants.KAPacket.WKMSG_LENGTH).ToArray();
                     short data_length = BitConverter.ToInt16(dlen_bytes, 0);
                     byte[] tempCopy = WakePacket;
                     // The new size counts from byte 50. The 52 bytes copied in include 2 bytes
                     // past that point, so bytesRead (52) already covers the start of the payload.
-                    WakePacket = new byte[50 + data_length + WakeService.Common.Constants.KAPacket.END_OF_REQUEST.Length];
+                    WakePacket = new byte[Constants.KAPacket.APPID_OFFSET + data_length + Constants.KAPacket.END_OF_REQUEST.Length];
                     Buffer.BlockCopy(tempCopy, 0, WakePacket, 0, tempCopy.Length);
                     ReadFromStream();
                     return;
@@ -365,12 +366,12 @@ namespace WakeService.KeepAlive.Client
                     Console.WriteLine(BitConverter.ToString(WakePacket));
                     Console.WriteLine("App-ID");
                     // The 16 bytes right after the 50-byte header are read as the App-ID GUID.
-                    Console.WriteLine(new Guid(WakePacket.Where((b, i) => i >= 50 && i < 50 + 16).ToArray()));
+                    Console.WriteLine(new Guid(WakePacket.Where((b, i) => i >= Constants.KAPacket.APPID_OFFSET && i < Constants.KAPacket.APPID_OFFSET + Constants.KAPacket.APPID_LENGTH).ToArray()));
 
                     if (!IsValidSignature(WakePacket))
                     {
                         Console.WriteLine("Invalid signature in wake packet");
-                        WakePacket = new byte[52];
+                        WakePacket = new byte[Constants.KAPacket.PACKET_SIZE];
                         bytesRead = 0;
                         ReadFromStream();
                         return;
@@ -380,7 +381,7 @@ namespace WakeService.KeepAlive.Client
 
             // A valid wake closes both the stream and the client. This makes client.Connected
             // false, which ends the keep-alive loop in SendKeepAlives.
-            WakePacket = new byte[52];
+            WakePacket = new byte[Constants.KAPacket.PACKET_SIZE];
             bytesRead = 0;
 
             if (stream != null)
@@ -400,9 +401,9 @@ namespace WakeService.KeepAlive.Client
         /// </summary>
         private bool EndOfPacket()
         {
-            int i = WakePacket.Length - WakeService.Common.Constants.KAPacket.END_OF_REQUEST.Length;
+            int i = WakePacket.Length - Constants.KAPacket.END_OF_REQUEST.Length;
 
-            return WakeService.Common.Constants.KAPacket.END_OF_REQUEST.SequenceEqual(WakePacket.Skip(i));
+            return Constants.KAPacket.END_OF_REQUEST.SequenceEqual(WakePacket.Skip(i));
         }
 
         /// <summary>
@@ -412,7 +413,7 @@ namespace WakeService.KeepAlive.Client
         /// </summary>
         private bool IsValidSignature(byte[] wakePacket)
         {
-            using (HMACSHA256 hmacSha256_1 = new HMACSHA256(CommonUtility.Keygen(session.SessionKeySeed)))
+            using (HMACSHA256 hmac = new HMACSHA256(CommonUtility.Keygen(session.SessionKeySeed)))
             {
                 byte[] sessionId = session.SessionId.ToByteArray();
                 // The nonce is written in host byte order, matching what SendKeepAlives puts in at
@@ -420,20 +421,20 @@ namespace WakeService.KeepAlive.Client
                 byte[] reqCounter = BitConverter.GetBytes(session.Nonce - 1);
 
                 // computing the signature of first 20 bytes of keep alive packet (Session id & Nonce)
-                byte[] message = new byte[20];
+                byte[] message = new byte[Constants.KAPacket.WAKE_HASH_DATA_LENGTH];
                 Buffer.BlockCopy(sessionId, 0, message, 0, sessionId.Length);
-                Buffer.BlockCopy(reqCounter, 0, message, 16, reqCounter.Length);
+                Buffer.BlockCopy(reqCounter, 0, message, Constants.KAPacket.SESSION_ID_LENGTH, reqCounter.Length);
                 // ComputeHash also stores the result in the Hash property, which the next line
                 // reads.
-                hmacSha256_1.ComputeHash(message);
+                hmac.ComputeHash(message);
 
                 // Now only take the first 8 bytes as the signature
-                var h1 = hmacSha256_1.Hash.TakeWhile((element, index) => index < 8);
+                var expected = hmac.Hash.TakeWhile((element, index) => index < Constants.KAPacket.HASH_LENGTH);
 
                 // take the packet and skip all the bytes before the signature. this way regardless of what wakeup message is sent, the signature will remain in the same place
-                var h2 = wakePacket.Where((element, i) => i >= 40 && i < 48);
+                var received = wakePacket.Where((element, i) => i >= Constants.KAPacket.HASH_OFFSET && i < Constants.KAPacket.HASH_OFFSET + Constants.KAPacket.HASH_LENGTH);
 
-                if (h1.SequenceEqual(h2))
+                if (expected.SequenceEqual(received))
                 {
                     return true;
                 }
@@ -462,22 +463,22 @@ namespace WakeService.KeepAlive.Client
             stream = client.GetStream();
 
 
-            byte[] keepAlive = new byte[52];
-            byte version = (byte)16;
-            byte keepAliveType = (byte)1;
+            byte[] keepAlive = new byte[Constants.KAPacket.PACKET_SIZE];
+            byte version = (byte)CapabilityVersion.VERSION1SHA2;
+            byte keepAliveType = (byte)PacketType.KEEPALIVE;
             byte[] sessionId = session.SessionId.ToByteArray();
             // The counter starts at Nonce - 1 and goes up by one before every send, so the first
             // packet carries Nonce - 1 + 1.
             byte[] reqCounter = BitConverter.GetBytes(session.Nonce - 1);
 
 
-            Buffer.BlockCopy(WakeService.Common.Constants.KAPacket.KA_REQLINE, 0, keepAlive, 0, WakeService.Common.Constants.KAPacket.KA_REQLINE.Length);
+            Buffer.BlockCopy(Constants.KAPacket.KA_REQLINE, 0, keepAlive, 0, Constants.KAPacket.KA_REQLINE.Length);
             // Layout: request line from offset 0, version at 18, type at 19, session id at 20–35,
             // counter at 36–39, signature at 40–47, end marker at 48.
-            keepAlive[18] = version;
-            keepAlive[19] = keepAliveType;
-            Buffer.BlockCopy(sessionId, 0, keepAlive, 20, 16);
-            Buffer.BlockCopy(WakeService.Common.Constants.KAPacket.END_OF_REQUEST, 0, keepAlive, 48, WakeService.Common.Constants.KAPacket.END_OF_REQUEST.Length);
+            keepAlive[Constants.KAPacket.CAPABILITIES_BYTE_OFFSET] = version;
+            keepAlive[Constants.KAPacket.TYPE_BYTE_OFFSET] = keepAliveType;
+            Buffer.BlockCopy(sessionId, 0, keepAlive, Constants.KAPacket.SESSION_ID_BYTE_OFFSET, Constants.KAPacket.SESSION_ID_LENGTH);
+            Buffer.BlockCopy(Constants.KAPacket.END_OF_REQUEST, 0, keepAlive, Constants.KAPacket.CRLF_OFFSET, Constants.KAPacket.END_OF_REQUEST.Length);
 
             byte[] keygen_result = CommonUtility.Keygen(session.SessionKeySeed);
 
@@ -492,7 +493,7 @@ namespace WakeService.KeepAlive.Client
             {
                 using (NetworkStream closeStream = stream)
                 {
-                    using (HMACSHA256 hmacSha256_1 = new HMACSHA256(keygen_result))
+                    using (HMACSHA256 hmac = new HMACSHA256(keygen_result))
                     {
                         // create a loop until the session is unregistered
                         while (true)
@@ -507,13 +508,13 @@ namespace WakeService.KeepAlive.Client
                             // since the code is not in a checked context.
                             reqCounter = BitConverter.GetBytes((BitConverter.ToUInt32(reqCounter, 0) + 1));
 
-                            Buffer.BlockCopy(reqCounter, 0, keepAlive, 36, 4);
+                            Buffer.BlockCopy(reqCounter, 0, keepAlive, Constants.KAPacket.SEQNUM_BYTE_OFFSET, Constants.KAPacket.SEQNUM_LENGTH);
 
                             // compute the signature of the 20 bytes of session id & nonce in the keep alive packet
-                            byte[] message = hmacSha256_1.ComputeHash(keepAlive, 20, 20);
+                            byte[] message = hmac.ComputeHash(keepAlive, Constants.KAPacket.SESSION_ID_BYTE_OFFSET, Constants.KAPacket.WAKE_HASH_DATA_LENGTH);
 
                             // Now only take the first 8 bytes as the signature
-                            Buffer.BlockCopy(message, 0, keepAlive, 40, 8);
+                            Buffer.BlockCopy(message, 0, keepAlive, Constants.KAPacket.HASH_OFFSET, Constants.KAPacket.HASH_LENGTH);
 
                             stream.Write(keepAlive, 0, keepAlive.Length);
 
@@ -765,7 +766,7 @@ namespace WakeService.KeepAlive.Client
             {
                 if (resp.StatusCode == HttpStatusCode.OK)
                 {
-                    DataContractSerializer serializer = new DataContractSerializer(typeof(WakeService.WakeRequest.Model.NotificationList));
+                    DataContractSerializer serializer = new DataContractSerializer(typeof(NotificationList));
                     NotificationList nl = (NotificationList)serializer.ReadObject(resp.GetResponseStream());
                     // The read token from this response is kept in a field. AcknowledgeUpdates
                     // needs it and refuses to run without it.
